@@ -27,6 +27,13 @@ namespace HarbourParty.Protocol
         private readonly object m_lock = new object();
         private readonly Dictionary<string, DiscoveredParty> m_discovered = new Dictionary<string, DiscoveredParty>();
 
+        /// <summary>
+        /// Where beacons go: the address in HARBOURPARTY_BROADCAST when it is set, else the
+        /// broadcast address of the local network.
+        /// </summary>
+        private readonly IPAddress m_broadcastAddress =
+            Environment.GetEnvironmentVariable("HARBOURPARTY_BROADCAST") is string address ? IPAddress.Parse(address) : IPAddress.Broadcast;
+
         private UdpClient m_socket;
         private Thread m_listenThread;
         private Thread m_beaconThread;
@@ -112,7 +119,7 @@ namespace HarbourParty.Protocol
                     try
                     {
                         byte[] beacon = buildBeacon();
-                        m_socket.Send(beacon, beacon.Length, new IPEndPoint(IPAddress.Broadcast, DISCOVERY_PORT));
+                        m_socket.Send(beacon, beacon.Length, new IPEndPoint(m_broadcastAddress, DISCOVERY_PORT));
                     }
                     catch (Exception e)
                     {

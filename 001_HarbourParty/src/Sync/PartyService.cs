@@ -114,7 +114,7 @@ namespace HarbourParty.Sync {
         public void Start() {
             m_session.Start(27960);
 
-            if (m_session.State == SessionState.OpenFailed) {
+            if (m_session.State == SessionState.Faulted) {
                 // Most often: another copy of the game on this machine already holds the port.
                 Log.Warning("HarbourParty: " + m_session.StatusMessage);
                 return;
