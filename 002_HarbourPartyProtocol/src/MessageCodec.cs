@@ -126,7 +126,7 @@ namespace HarbourParty.Protocol
         private void require(int count)
         {
             // A negative count comes from a corrupt length prefix.
-            if (count < 0 || m_offset + count > m_buffer.Length)
+            if (count < 0 || count > m_buffer.Length - m_offset)
             {
                 throw new InvalidDataException(string.Format(
                     "Malformed message: wanted {0} bytes at offset {1} of {2}.",
