@@ -369,9 +369,9 @@ namespace HarbourParty.Protocol
 
                 case ByeMessage bye:
                     StatusMessage = "Peer " + (peer.PeerName ?? peer.RemoteEndPoint) + " left: " + bye.Reason;
-                    // Dispose makes IsConnected false, and an empty FaultReason means the next
-                    // Poll drops the link without overwriting this status.
-                    peer.Dispose();
+                    // A close with no reason drops the link in this Poll without overwriting this
+                    // status, even when the peer closing its end has faulted the link meanwhile.
+                    peer.ScheduleClose(null, TimeSpan.Zero);
                     break;
             }
         }
