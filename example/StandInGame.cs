@@ -68,8 +68,11 @@ namespace HarbourParty.Example {
             builder.Register(DockManager);
             builder.Register(Protos);
             builder.Register(Unlocked);
-            builder.Register(new GameNameConfig { GameName = save });
-            builder.Register(new RandomSeedConfig { MasterRandomSeed = seed });
+            // A game that cannot say which save it is (save null) registers neither.
+            if (save != null) {
+                builder.Register(new GameNameConfig { GameName = save });
+                builder.Register(new RandomSeedConfig { MasterRandomSeed = seed });
+            }
             if (!headless) {
                 UiRoot = new UiRoot(new AssetsDb());
                 Toolbar = new ToolbarHud();

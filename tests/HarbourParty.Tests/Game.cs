@@ -51,6 +51,25 @@ namespace HarbourParty.Tests {
             return All(component).OfType<ButtonText>().First(button => button.Text == text);
         }
 
+        /// <summary>The row under Requests for one product the selected captain needs.</summary>
+        public static Row RequestRow(StandInGame game, string product) {
+            return All(Section(game, "Requests")).OfType<Row>().First(row => row.Children.OfType<Label>().Any(l => l.Text == product));
+        }
+
+        /// <summary>Types an offer into a request row and clicks its Send button.</summary>
+        public static void Send(StandInGame game, string product, string amount) {
+            Row row = RequestRow(game, product);
+            All(row).OfType<TextField>().Single().Text(amount);
+            Button(row, "Send").Click();
+        }
+
+        /// <summary>The trade log's rows, newest first, as "amount direction captain".</summary>
+        public static List<string> Log(StandInGame game) {
+            return All(Section(game, "Trade Log")).OfType<Row>().Where(row => All(row).Any(c => c is Display || c is Label))
+                .Select(row => string.Join(" ", All(row).Select(c => c is Display d ? d.Text : c is Label l ? l.Text : c is TextField f ? f.GetText() : null)
+                    .Where(text => text != null))).ToList();
+        }
+
         /// <summary>The result line under Requests.</summary>
         public static string Result(StandInGame game) {
             return ((Label)game.UiRoot.OpenWindows.Single().Body.Children[0].Children[2]).Text;
