@@ -103,7 +103,11 @@ namespace Mafi.Unity.Ui.Hud {
         public string IconPath { get; }
         public bool IsShown { get; private set; }
 
+        /// <summary>A hidden button cannot be clicked.</summary>
         public void Click() {
+            if (!IsShown) {
+                return;
+            }
             if (m_active) {
                 m_controller.Deactivate();
             }
