@@ -23,7 +23,10 @@ namespace Mafi.Unity {
         public bool ContainsAsset(string path) => m_paths.Contains(path);
     }
 
-    /// <summary>The game's user interface: the windows open in it, and the keys pressed on it.</summary>
+    /// <summary>
+    /// The game's user interface: the windows open in it, and the keys pressed on it. A key reaches
+    /// the windows given a shortcut since this root was made, other than those opened in another.
+    /// </summary>
     public sealed class UiRoot {
         private readonly int m_firstWindow = Window.RegisteredCount;
         internal readonly List<Window> m_openWindows = new List<Window>();
@@ -37,10 +40,13 @@ namespace Mafi.Unity {
         /// <summary>Toggles each window of this user interface whose shortcut is this key.</summary>
         public void PressKey(KeyCode key) {
             foreach (Window window in Window.WithShortcut(key, m_firstWindow)) {
+                if (window.Root != null && window.Root != this) {
+                    continue;
+                }
                 if (window.IsOpen) {
                     window.Close();
                 }
-                else if (window.Root == null || window.Root == this) {
+                else {
                     window.Open(this, UiLayer.GENERAL);
                 }
             }

@@ -23,8 +23,15 @@ namespace HarbourParty.Tests {
             a.Frame();
             b.Frame();
             a.Toolbar.Buttons[0].Click();
-            b.Toolbar.Buttons[0].Click();
-            Until(() => Cards(a).Count == 1 && Cards(b).Count == 1, a, b);
+            b.UiRoot.PressKey(UnityEngine.KeyCode.F4);
+            try {
+                Until(() => Cards(a).Count == 1 && Cards(b).Count == 1, a, b);
+            }
+            catch {
+                a.Dispose();
+                b.Dispose();
+                throw;
+            }
             return (a, b);
         }
 
