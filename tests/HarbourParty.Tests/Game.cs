@@ -16,13 +16,19 @@ namespace HarbourParty.Tests {
             Wait.Until(condition, () => { foreach (StandInGame game in games) game.Frame(); });
         }
 
+        /// <summary>A captain's game, started, with the Friends window opened by its toolbar button.</summary>
+        public static StandInGame Open(string save, string seed = "1") {
+            var game = new StandInGame(save, seed);
+            game.Frame();
+            game.Toolbar.Buttons[0].Click();
+            return game;
+        }
+
         /// <summary>Two captains on one network, each with the Friends window open, paired.</summary>
         public static (StandInGame, StandInGame) Pair(string saveA, string saveB, bool dockB = true) {
-            var a = new StandInGame(saveA, "1");
+            StandInGame a = Open(saveA);
             var b = new StandInGame(saveB, "1", dockB);
-            a.Frame();
             b.Frame();
-            a.Toolbar.Buttons[0].Click();
             b.UiRoot.PressKey(UnityEngine.KeyCode.F4);
             try {
                 Until(() => Cards(a).Count == 1 && Cards(b).Count == 1, a, b);

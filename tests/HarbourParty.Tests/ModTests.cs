@@ -52,18 +52,12 @@ namespace HarbourParty.Tests {
 
         [Fact]
         public void CaptainsFindEachOtherAndTheSelectionFallsBackToTheFirst() {
-            using var a = new StandInGame("CardsA", "1");
-            a.Frame();
-            a.Toolbar.Buttons[0].Click();
+            using var a = Play.Open("CardsA");
             a.Frame();
             Assert.Contains("Nobody else is on your network right now.", Play.Texts(Play.Section(a, "Captains Online")));
 
-            using var b = new StandInGame("CardsB", "1");
-            using var c = new StandInGame("CardsC", "1");
-            foreach (StandInGame other in new[] { b, c }) {
-                other.Frame();
-                other.Toolbar.Buttons[0].Click();
-            }
+            using var b = Play.Open("CardsB");
+            using var c = Play.Open("CardsC");
             Play.Button(Play.Section(b, "Needs"), "Add Wood").Click();
             Play.Button(Play.Section(c, "Needs"), "Add Coal").Click();
             Play.Until(() => Play.Cards(a).Count == 2 && Play.Cards(b).Count == 2 && Play.Cards(c).Count == 2, a, b, c);
@@ -109,26 +103,20 @@ namespace HarbourParty.Tests {
                 Assert.Equal(new[] { "Coal" }, File.ReadAllLines(needsFile("Needs_1")));
             }
 
-            using var again = new StandInGame("Needs", "1");
-            again.Frame();
-            again.Toolbar.Buttons[0].Click();
+            using var again = Play.Open("Needs");
             Assert.Equal("Remove Coal", Play.All(Play.Section(again, "Needs")).OfType<ButtonText>().First().Text);
         }
 
         [Fact]
         public void AGameThatCannotSayItsSaveKeepsItsNeedsUnderDefault() {
-            using var game = new StandInGame(null, null);
-            game.Frame();
-            game.Toolbar.Buttons[0].Click();
+            using var game = Play.Open(null, null);
             Play.Button(Play.Section(game, "Needs"), "Add Iron").Click();
             Assert.Equal(new[] { "Iron" }, File.ReadAllLines(needsFile("default")));
         }
 
         [Fact]
         public void RequestsShowTheSelectedCaptainsNeedsWithOurStock() {
-            using var lone = new StandInGame("Alone", "1");
-            lone.Frame();
-            lone.Toolbar.Buttons[0].Click();
+            using var lone = Play.Open("Alone");
             lone.Frame();
             Assert.Contains("No friends found yet. They appear here automatically.", Play.Texts(Play.Section(lone, "Requests")));
             lone.Dispose();
@@ -175,14 +163,12 @@ namespace HarbourParty.Tests {
                 Row iron = Play.RequestRow(a, "Iron");
                 b.Dispose();
                 Play.Until(() => Play.Cards(a).Count == 0, a);
-                All(iron).OfType<TextField>().Single().Text("500");
+                Play.All(iron).OfType<TextField>().Single().Text("500");
                 Play.Button(iron, "Send").Click();
                 Assert.Equal("That captain is no longer connected.", Play.Result(a));
                 Assert.Equal(10500, a.Dock.GetCargoQuantityOf(a.Iron).Value);
             }
         }
-
-        private static System.Collections.Generic.IEnumerable<UiComponent> All(UiComponent c) => Play.All(c);
 
         [Fact]
         public void ReceivedGoodsGoToWarehousesWithoutADockAndWhatDoesNotFitIsReturned() {
@@ -206,9 +192,7 @@ namespace HarbourParty.Tests {
 
         [Fact]
         public void AnOfferOfAnUnknownProductIsRefused() {
-            using var game = new StandInGame("Refuse", "1");
-            game.Frame();
-            game.Toolbar.Buttons[0].Click();
+            using var game = Play.Open("Refuse");
             using var stranger = new PartySession { LocalPeerName = "Stranger", GameVersion = "0.8.6a", ModSetFingerprint = "HarbourParty" };
             stranger.Start(28400);
             stranger.ConnectTo("127.0.0.1", 27960, "mod");
