@@ -26,25 +26,20 @@ namespace Mafi {
 
     public readonly struct VersionSlim { }
 
+    /// <summary>Colours style the UI only, which draws nothing here.</summary>
     public readonly struct ColorRgba {
-        public readonly uint Rgba;
-
-        public ColorRgba(uint rgba) { Rgba = rgba; }
-
-        public static ColorRgba DarkGray => new ColorRgba(0x404040FF);
-        public static ColorRgba LightGray => new ColorRgba(0xC0C0C0FF);
-        public static ColorRgba Gold => new ColorRgba(0xFFD700FF);
-        public static ColorRgba Gray => new ColorRgba(0x808080FF);
-        public static ColorRgba Green => new ColorRgba(0x00FF00FF);
-        public static ColorRgba Red => new ColorRgba(0xFF0000FF);
+        public static ColorRgba DarkGray => default;
+        public static ColorRgba LightGray => default;
+        public static ColorRgba Gold => default;
+        public static ColorRgba Gray => default;
+        public static ColorRgba Green => default;
+        public static ColorRgba Red => default;
     }
 
     public readonly struct Quantity {
         public readonly int Value;
 
         public Quantity(int value) { Value = value; }
-
-        public override string ToString() => Value.ToString();
     }
 
     /// <summary>Collects what the game offers to mods; the host registers the world's parts here.</summary>
@@ -72,11 +67,7 @@ namespace Mafi {
 }
 
 namespace Mafi.Collections {
-    public class Lyst<T> : List<T> {
-        public Lyst() { }
-
-        public Lyst(IEnumerable<T> items) : base(items) { }
-    }
+    public class Lyst<T> : List<T> { }
 
     public class Dict<TKey, TValue> : Dictionary<TKey, TValue> { }
 }
@@ -95,8 +86,6 @@ namespace Mafi.Localization {
         public readonly string Value;
 
         public LocStrFormatted(string value) { Value = value; }
-
-        public override string ToString() => Value ?? string.Empty;
     }
 
     public static class LocExtensions {

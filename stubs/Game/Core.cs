@@ -78,8 +78,6 @@ namespace Mafi.Core.Prototypes {
             public static bool operator ==(ID a, ID b) => a.Equals(b);
 
             public static bool operator !=(ID a, ID b) => !a.Equals(b);
-
-            public override string ToString() => Value;
         }
 
         public sealed class Str {

@@ -141,25 +141,18 @@ namespace Mafi.Unity.UiToolkit {
 }
 
 namespace Mafi.Unity.UiToolkit.Component {
+    // Sizes lay the UI out only, which draws nothing here.
     public readonly struct Px {
-        public readonly float Value;
-
-        public Px(float value) { Value = value; }
-
-        public static Px Auto => new Px(float.NaN);
+        public static Px Auto => default;
     }
 
     public readonly struct Percent {
-        public readonly float Value;
-
-        public Percent(float value) { Value = value; }
-
-        public static Percent Hundred => new Percent(100);
-        public static Percent Eighty => new Percent(80);
+        public static Percent Hundred => default;
+        public static Percent Eighty => default;
     }
 
     public static class PxExtensions {
-        public static Px px(this int value) => new Px(value);
+        public static Px px(this int value) => default;
     }
 
     public class UiComponent {
