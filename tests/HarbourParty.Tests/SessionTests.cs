@@ -47,6 +47,14 @@ namespace HarbourParty.Tests {
             return client;
         }
 
+        /// <summary>A raw link that has said Hello and been welcomed.</summary>
+        private TcpClient welcomed(PartySession host, string guid) {
+            TcpClient client = raw(host);
+            send(client, hello(guid));
+            Assert.True(((WelcomeMessage)read(client)).Accepted);
+            return client;
+        }
+
         private static void send(TcpClient client, byte[] frame) { Wire.WriteFrame(client.GetStream(), frame); }
 
         private static object read(TcpClient client) {
@@ -112,9 +120,7 @@ namespace HarbourParty.Tests {
         [Fact]
         public void SecondLinkFromAHeldPeerIsClosedWithoutAWelcome() {
             PartySession host = session("Host");
-            TcpClient first = raw(host);
-            send(first, hello("twin"));
-            Assert.True(((WelcomeMessage)read(first)).Accepted);
+            welcomed(host, "twin");
 
             TcpClient second = raw(host);
             send(second, hello("twin"));
@@ -144,10 +150,7 @@ namespace HarbourParty.Tests {
         [Fact]
         public void LostLinkIsDroppedWithAStatus() {
             PartySession host = session("Host");
-            TcpClient client = raw(host);
-            send(client, hello("gone"));
-            Assert.True(((WelcomeMessage)read(client)).Accepted);
-            client.Close();
+            welcomed(host, "gone").Close();
 
             Wait.Until(() => host.Captains.Count == 0);
             Assert.Equal("Peer Raw lost: peer closed the connection", host.StatusMessage);
