@@ -96,11 +96,7 @@ namespace HarbourParty.Example {
             }
             foreach (Window window in game.UiRoot?.OpenWindows ?? new List<Window>()) {
                 screen.AppendLine("[ " + window.Title + " ]");
-                var lines = new List<string>();
-                print(window.Body, "  ", lines, numbered);
-                foreach (string line in lines) {
-                    screen.AppendLine(line);
-                }
+                print(window.Body, "  ", screen, numbered);
             }
             foreach (var button in game.Toolbar?.Buttons ?? Enumerable.Empty<Mafi.Unity.Ui.Hud.ToolbarButton>()) {
                 screen.AppendLine("Toolbar button '" + button.Title + "': " + (button.IsShown ? "shown" : "hidden"));
@@ -120,23 +116,23 @@ namespace HarbourParty.Example {
         }
 
         /// <summary>A titled panel indents what it holds; a row is one line.</summary>
-        private static void print(UiComponent component, string indent, List<string> lines, List<UiComponent> numbered) {
+        private static void print(UiComponent component, string indent, StringBuilder screen, List<UiComponent> numbered) {
             if (component is PanelWithHeader panel) {
-                lines.Add(indent + "== " + panel.Title + " ==");
+                screen.AppendLine(indent + "== " + panel.Title + " ==");
                 foreach (UiComponent child in panel.Children) {
-                    print(child, indent + "  ", lines, numbered);
+                    print(child, indent + "  ", screen, numbered);
                 }
                 return;
             }
             if (component is Row || component is Button || component.Children.Count == 0) {
                 string line = inline(component, numbered);
                 if (line.Length > 0) {
-                    lines.Add(indent + line);
+                    screen.AppendLine(indent + line);
                 }
                 return;
             }
             foreach (UiComponent child in component.Children) {
-                print(child, indent, lines, numbered);
+                print(child, indent, screen, numbered);
             }
         }
 
