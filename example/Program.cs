@@ -142,6 +142,8 @@ namespace HarbourParty.Example {
                     return "# " + title.Text;
                 case Label label:
                     return label.Text;
+                case Icon icon when icon.Product != null:
+                    return "{" + icon.Product.Strings.Name.TranslatedString + "}";
                 case Display display:
                     return "[" + display.Text + "]";
                 case TextField field when field.IsReadonly:
