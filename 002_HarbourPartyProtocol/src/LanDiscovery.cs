@@ -96,6 +96,7 @@ namespace HarbourParty.Protocol
                 // still work for someone who connects by address.
                 FaultReason = e.Message;
                 m_running = false;
+                m_socket?.Close();
             }
         }
 

@@ -138,9 +138,10 @@ namespace HarbourParty.Protocol
 
         private void connect(string host, int port, string expectedPeerGuid)
         {
+            TcpClient client = null;
             try
             {
-                TcpClient client = new TcpClient();
+                client = new TcpClient();
                 client.Connect(host, port);
 
                 PeerLink link = new PeerLink(client);
@@ -167,6 +168,7 @@ namespace HarbourParty.Protocol
             catch (Exception e)
             {
                 StatusMessage = "Could not reach " + host + ":" + port + ": " + e.Message;
+                client?.Close();
             }
             finally
             {

@@ -139,8 +139,8 @@ namespace HarbourParty.Protocol
         private void fault(string reason)
         {
             // Only the first fault reason is kept; later failures caused by the first do not
-            // replace it.
-            if (m_faultReason == null)
+            // replace it. After Dispose nothing is recorded, since the closed stream fails the read.
+            if (m_faultReason == null && m_running)
                 m_faultReason = reason;
             m_running = false;
         }
