@@ -49,7 +49,7 @@ namespace HarbourParty.Protocol
         /// The TCP port our session is listening on, so a listener knows where
         /// to connect.
         /// </summary>
-        public int AdvertisedPort { get; set; } = 27960;
+        public int AdvertisedPort { get; set; } = ProtocolConstants.DEFAULT_PORT;
 
         public string FaultReason { get; private set; }
 

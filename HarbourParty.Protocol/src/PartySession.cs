@@ -67,7 +67,7 @@ namespace HarbourParty.Protocol
         /// Listens for guests on the first free port from preferredPort on.
         /// Any previous session is shut down first.
         /// </summary>
-        public void Start(int preferredPort = 27960)
+        public void Start(int preferredPort = ProtocolConstants.DEFAULT_PORT)
         {
             // Shutdown also clears m_running, so it has to be set again straight after.
             Shutdown("session ended");
@@ -151,7 +151,7 @@ namespace HarbourParty.Protocol
                 link.PeerGuid = expectedPeerGuid;
                 link.Send(new HelloMessage
                 {
-                    ProtocolVersion = 1,
+                    ProtocolVersion = ProtocolConstants.PROTOCOL_VERSION,
                     PeerName = LocalPeerName,
                     GameVersion = GameVersion,
                     ModSetFingerprint = ModSetFingerprint,
@@ -445,11 +445,11 @@ namespace HarbourParty.Protocol
 
         private string validateHello(HelloMessage hello)
         {
-            if (hello.ProtocolVersion != 1)
+            if (hello.ProtocolVersion != ProtocolConstants.PROTOCOL_VERSION)
             {
                 // Checked in order: protocol, game version, then mod set; only the first mismatch
                 // is reported.
-                return "protocol version " + hello.ProtocolVersion + " does not match host's " + 1;
+                return "protocol version " + hello.ProtocolVersion + " does not match host's " + ProtocolConstants.PROTOCOL_VERSION;
             }
             if (hello.GameVersion != GameVersion)
             {

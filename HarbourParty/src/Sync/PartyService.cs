@@ -112,7 +112,7 @@ namespace HarbourParty.Sync {
 
         /// <summary>Opens our listener and announces us to the captains still in dock.</summary>
         public void Start() {
-            m_session.Start(27960);
+            m_session.Start(ProtocolConstants.DEFAULT_PORT);
 
             if (m_session.State == SessionState.Faulted) {
                 // Most often: another copy of the game on this machine already holds the port.
