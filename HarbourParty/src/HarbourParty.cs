@@ -262,7 +262,7 @@ namespace HarbourParty {
                         m_controller,
                         m_iconPath,
                         TOOLBAR_ORDER,
-                        (Func<ShortcutsManager, KeyBindings>)(_ => KeyBindings.FromKey(KbCategory.Window, ShortcutMode.Game, TOGGLE_KEY)));
+                        _ => KeyBindings.FromKey(KbCategory.Window, ShortcutMode.Game, TOGGLE_KEY));
                     Log.Info($"HarbourParty: added the Trade with Friends toolbar button ({TOGGLE_KEY}).");
                 }
                 catch (Exception e) {

@@ -90,7 +90,7 @@ namespace HarbourParty.Sync {
             m_session.LocalPeerName = name;
             m_discovery.LocalPeerName = name;
 
-            gameLoop.InputUpdate.AddNonSaveable<PartyService>(this, onInputUpdate);
+            gameLoop.InputUpdate.AddNonSaveable(this, onInputUpdate);
             loadNeeds();
             publishRequests();
             Start();

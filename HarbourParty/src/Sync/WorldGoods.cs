@@ -49,8 +49,7 @@ namespace HarbourParty.Sync {
                 remaining -= taken.Value;
             }
 
-            int actuallyTaken = quantity - remaining;
-            return actuallyTaken;
+            return quantity - remaining;
         }
 
         /// <summary>
@@ -83,8 +82,7 @@ namespace HarbourParty.Sync {
                 }
             }
 
-            int actuallyAdded = quantity - remaining;
-            return actuallyAdded;
+            return quantity - remaining;
         }
 
         /// <summary>How many units of a product are on the island right now.</summary>

@@ -83,7 +83,7 @@ public sealed class TradeTabContent {
         Column ledgerSpace = new Column(0.px());
         ledgerSpace.FlexGrow(1f);
         ledgerRow.Add(ledgerSpace);
-        ledgerRow.Add(new ButtonText(Button.General, "Clear".AsLoc(), (System.Action)(() => m_service.ClearActivity())));
+        ledgerRow.Add(new ButtonText(Button.General, "Clear".AsLoc(), () => m_service.ClearActivity()));
         ledgerBody.Add(ledgerRow);
         m_root.Add(sectionWith("Trade Log".AsLoc(),
             "Goods sent and received in this session.".AsLoc(),
@@ -203,9 +203,6 @@ public sealed class TradeTabContent {
                 ProductProto product = m_service.FindProduct(line.ProductId);
                 int availableNow = product != null ? m_service.Goods.CountAvailable(product) : 0;
 
-                // Capture the product per iteration (a closure over the loop variable would change as the loop advances).
-                ProductProto captured = product;
-                int availableAtRender = availableNow;
                 TextField amountField = new TextField();
                 amountField.Width(70.px());
                 // Pre-filled with the smaller of DEFAULT_OFFER and the stock, never below zero: 40
@@ -223,27 +220,27 @@ public sealed class TradeTabContent {
 
                 // Shown on the Send button: names the product being sent, or says it is unknown
                 // when the id matched no product here.
-                LocStrFormatted tooltip = captured != null
-                    ? ("Send " + captured.Strings.Name.TranslatedString + " to this captain.").AsLoc()
+                LocStrFormatted tooltip = product != null
+                    ? ("Send " + product.Strings.Name.TranslatedString + " to this captain.").AsLoc()
                     : "Unknown product.".AsLoc();
                 // Checks run in order: unknown product, then a non-numeric, zero or negative
                 // amount, then an amount above the count captured when the row was drawn. The
                 // count is not re-read at click time, so stock that changed since the last redraw
                 // is not reflected until the signature changes and the row is rebuilt.
                 ButtonText sendButton = new ButtonText(Button.Primary, "Send".AsLoc(), delegate {
-                    if (captured == null) { return; }
+                    if (product == null) { return; }
                     if (!int.TryParse(amountField.GetText(), out int amount) || amount <= 0) {
                         m_resultLabel.Value("Enter an amount to send.".AsLoc());
                         return;
                     }
-                    if (amount > availableAtRender) {
-                        m_resultLabel.Value($"You only have {availableAtRender} to give.".AsLoc());
+                    if (amount > availableNow) {
+                        m_resultLabel.Value($"You only have {availableNow} to give.".AsLoc());
                         return;
                     }
                     // Anything that passes is still capped at MAX_PER_SHIPMENT, e.g. typing 25000
                     // with 30000 in stock sends 10000. The service's reply text is shown as the
                     // result.
-                    m_resultLabel.Value(m_service.SendGoods(captainGuid, captured, System.Math.Min(amount, MAX_PER_SHIPMENT)).AsLoc());
+                    m_resultLabel.Value(m_service.SendGoods(captainGuid, product, System.Math.Min(amount, MAX_PER_SHIPMENT)).AsLoc());
                 });
                 sendButton.Tooltip(tooltip);
 
@@ -297,7 +294,7 @@ public sealed class TradeTabContent {
             // Copies the loop index so that each card's callback keeps its own position.
             int index = i;
             if (captain.PeerGuid == m_selectedCaptainGuid) { selectedIndex = i; }
-            cards.Add(captainCard(captain, group, (System.Action)(() => selectCaptain(index))));
+            cards.Add(captainCard(captain, group, () => selectCaptain(index)));
         }
         group.OnChanged((int index) => selectCaptain(index));
         m_captainsList.Add(cards);
