@@ -392,7 +392,7 @@ public sealed class TradeTabContent {
             row.Add(icon);
         }
         // Positive deltas were received ("from" the other captain) and others were sent ("to").
-        bool gave = entry.Delta > 0;
+        bool received = entry.Delta > 0;
         // A log entry with no product is a refusal and is shown as a grey note with no amount.
         if (entry.Product == null) {
             Label declined = new Label(("refused from " + entry.Other).AsLoc());
@@ -406,10 +406,10 @@ public sealed class TradeTabContent {
         amount.MinDigits(4);
         amount.MinWidth(DIGITS_4_PX.px());
         amount.MaxWidth(DIGITS_4_PX.px());
-        amount.SetValue($"{(gave ? "+" : "-")}{System.Math.Abs(entry.Delta)}".AsLoc());
-        amount.TextColor(gave ? ColorRgba.Green : ColorRgba.Red);
+        amount.SetValue($"{(received ? "+" : "-")}{System.Math.Abs(entry.Delta)}".AsLoc());
+        amount.TextColor(received ? ColorRgba.Green : ColorRgba.Red);
         row.Add(amount);
-        Label direction = new Label((gave ? "from" : "to").AsLoc());
+        Label direction = new Label((received ? "from" : "to").AsLoc());
         direction.TinyFontSize();
         direction.Width(34.px());
         row.Add(direction);
